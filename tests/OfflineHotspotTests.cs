@@ -24,16 +24,17 @@ public class OfflineHotspotTests {
   }
 
   // One line, or null at the end; a line that never comes fails the test instead of hanging it.
-  private static string Line(StreamReader reader) {
+  private static string Line(StreamReader reader, int seconds = 10) {
     Task<string> read = reader.ReadLineAsync();
-    Assert.True(read.Wait(10000), "no line within 10 s");
+    Assert.True(read.Wait(seconds * 1000), "no line within " + seconds + " s");
     return read.Result;
   }
 
-  // Checks that no further line is written, then gives the exit code.
+  // Checks that no further line is written, then gives the exit code. After Main returns, Mono
+  // sometimes waits for an idle thread-pool worker's timeout, up to a minute, before it exits.
   private static int End(Process process) {
-    Assert.Null(Line(process.StandardOutput));
-    Assert.True(process.WaitForExit(10000));
+    Assert.Null(Line(process.StandardOutput, 90));
+    process.WaitForExit();
     return process.ExitCode;
   }
 
