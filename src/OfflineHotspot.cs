@@ -131,7 +131,7 @@ internal sealed class OfflineHotspot {
           !config.TryGetValue("wifiPassword", out password) ||
           string.IsNullOrWhiteSpace(ssid) ||
           Encoding.UTF8.GetByteCount(ssid) > 32 ||
-          ssid.IndexOf('\0') >= 0 || password.Length < 8 ||
+          ssid.IndexOf('\0') >= 0 || password == null || password.Length < 8 ||
           password.Length > 63) {
         Report("error", "invalid_config");
         return 2;

@@ -71,6 +71,7 @@ public class OfflineHotspotTests {
     string[] invalid = {
       "{\"wifiName\":\"Café 1\",\"wifiPassword\":\"passwor\"}",
       "{\"wifiPassword\":\"password1\"}",
+      "{\"wifiName\":\"a\",\"wifiPassword\":null}",
       "{\"wifiName\":\"" + new string('é', 17) + "\",\"wifiPassword\":\"password1\"}",
       "{\"wifiName\":\"Café 1\",\"wifiPassword\":\"pass\\tword1\"}" };
     foreach (string input in invalid) {
